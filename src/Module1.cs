@@ -13,6 +13,7 @@ namespace MCUpdate
         /// Set once in Main before BeginDownload reads it.
         /// </summary>
         private static string mcpath;
+        private static readonly string server = Environment.GetEnvironmentVariable("MCUPDATE_SERVER") ?? "https://updates.example/mc";
         
         [STAThread]
         public static void Main()
@@ -31,7 +32,7 @@ namespace MCUpdate
                 WriteLine("[+] Contact du serveur...");
                 
                 WebClient client = new WebClient();
-                string response = client.DownloadString("https://updates.example/mc/ping");
+                string response = client.DownloadString(server + "/ping");
                 WriteLine("[+] Réponse reçue");
                 
                 // Only the exact body "pong" counts as online; any other reply, including trailing
@@ -76,7 +77,7 @@ namespace MCUpdate
                 {
                     // DownloadFile overwrites any latest.zip left beside the executable by a
                     // previous run, so a failed download can leave a partial file there.
-                    client.DownloadFile("https://updates.example/mc/latest.zip", 
+                    client.DownloadFile(server + "/latest.zip", 
                         Application.StartupPath + "/latest.zip");
                 }
                 
