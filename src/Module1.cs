@@ -31,8 +31,11 @@ namespace MCUpdate
                 WriteLine("");
                 WriteLine("[+] Contact du serveur...");
                 
-                WebClient client = new WebClient();
-                string response = client.DownloadString(server + "/ping");
+                string response;
+                using (WebClient client = new WebClient())
+                {
+                    response = client.DownloadString(server + "/ping");
+                }
                 WriteLine("[+] Réponse reçue");
                 
                 // Only the exact body "pong" counts as online; any other reply, including trailing
