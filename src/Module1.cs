@@ -60,11 +60,10 @@ namespace MCUpdate
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
                 ForegroundColor = ConsoleColor.Red;
                 WriteLine("[-] Serveur hors ligne!");
                 WriteLine("[FATAL] SERVEUR HORS LIGNE, MISE A JOUR IMPOSSIBLE");
-                WriteLine(exception);
+                WriteLine(ex);
                 ReadLine();
                 ProjectData.ClearProjectError();
             }
@@ -123,10 +122,9 @@ namespace MCUpdate
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception1 = ex;
                 ForegroundColor = ConsoleColor.Red;
                 WriteLine("[FATAL] ERREUR!");
-                WriteLine(exception1);
+                WriteLine(ex);
                 ReadLine();
                 ProjectData.ClearProjectError();
             }
